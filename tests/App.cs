@@ -50,7 +50,8 @@ namespace PDVPrinterWebView2.Tests
                 Application.Run(Form);
                 ended.Set();
             });
-            created.Wait();
+            if (!created.Wait(10000))
+                throw new TimeoutException("the UI thread still runs an earlier MainForm");
             Until(() => Call("GET", "/status", port: Port).Body.Contains("\"ready\":true"));
         }
 
@@ -102,11 +103,17 @@ namespace PDVPrinterWebView2.Tests
         }
 
         // A click on the tray menu's item, as the user makes it: on the UI thread, without waiting for it.
-        public void Click(string item)
+        // Its handler has returned, and any box it opened is closed, when the result completes.
+        public IAsyncResult Click(string item)
         {
             var menu = (ContextMenuStrip)typeof(MainForm)
                 .GetField("trayMenu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
-            Form.BeginInvoke(new Action(() => menu.Items.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick()));
+            return Form.BeginInvoke(new Action(() => menu.Items.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick()));
+        }
+
+        public static bool Returned(IAsyncResult click)
+        {
+            return click.AsyncWaitHandle.WaitOne(10000);
         }
 
         public Form WaitForm(string title)

@@ -117,7 +117,7 @@ namespace PDVPrinterWebView2.Tests
             using (var app = new App())
             {
                 int port = App.FreePort();
-                app.Click("Configurar");
+                var click = app.Click("Configurar");
                 var dlg = app.WaitForm("Configuración — PDV Printer WebView2");
                 app.OnUi(() =>
                 {
@@ -125,6 +125,7 @@ namespace PDVPrinterWebView2.Tests
                     return dlg.Controls.OfType<RadioButton>().First(r => r.Text == "58 mm").Checked = true;
                 });
                 app.Press(dlg, "Guardar");
+                Assert.True(App.Returned(click));
 
                 App.Until(() => App.Call("GET", "/status", port: port).Body.Contains("\"port\":" + port));
                 var saved = new JavaScriptSerializer().DeserializeObject(File.ReadAllText(Path.Combine(app.AppData, "config.json")))
@@ -140,10 +141,9 @@ namespace PDVPrinterWebView2.Tests
         {
             using (var app = new App())
             {
-                app.Click("Impresoras");
-                var box = app.WaitForm("Impresoras disponibles");
-                app.Press(box);
-                App.Until(() => !app.OnUi(() => box.Visible));
+                var click = app.Click("Impresoras");
+                app.Press(app.WaitForm("Impresoras disponibles"));
+                Assert.True(App.Returned(click));
             }
         }
 
@@ -170,8 +170,9 @@ namespace PDVPrinterWebView2.Tests
                 }
 
                 File.Delete(Path.Combine(app.AppData, "printer.log"));
-                app.Click("Ver log");
+                var click = app.Click("Ver log");
                 app.Press(app.WaitForm("Log"));
+                Assert.True(App.Returned(click));
             }
         }
 
