@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;

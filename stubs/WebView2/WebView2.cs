@@ -41,9 +41,9 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Settings
     {
-        public bool AreDefaultContextMenusEnabled { get; set; } = true;
-        public bool AreDevToolsEnabled            { get; set; } = true;
-        public bool IsStatusBarEnabled            { get; set; } = true;
+        public bool AreDefaultContextMenusEnabled { get; set; }
+        public bool AreDevToolsEnabled            { get; set; }
+        public bool IsStatusBarEnabled            { get; set; }
     }
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
@@ -59,14 +59,14 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2PrintSettings
     {
         public bool   ShouldPrintBackgrounds { get; set; }
-        public double PageWidth              { get; set; } = 8.5;
-        public double PageHeight             { get; set; } = 11.0;
-        public double MarginTop              { get; set; } = 0.4;
-        public double MarginBottom           { get; set; } = 0.4;
-        public double MarginLeft             { get; set; } = 0.4;
-        public double MarginRight            { get; set; } = 0.4;
-        public double ScaleFactor            { get; set; } = 1.0;
-        public int    Copies                 { get; set; } = 1;
+        public double PageWidth              { get; set; }
+        public double PageHeight             { get; set; }
+        public double MarginTop              { get; set; }
+        public double MarginBottom           { get; set; }
+        public double MarginLeft             { get; set; }
+        public double MarginRight            { get; set; }
+        public double ScaleFactor            { get; set; }
+        public int    Copies                 { get; set; }
         public string PrinterName            { get; set; }
     }
 
