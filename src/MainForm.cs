@@ -186,11 +186,12 @@ namespace PDVPrinterWebView2
 
         private void ListenLoop()
         {
-            while (httpListener != null && httpListener.IsListening)
+            var listener = httpListener;
+            while (listener != null && listener.IsListening)
             {
                 try
                 {
-                    var ctx = httpListener.GetContext();
+                    var ctx = listener.GetContext();
                     ThreadPool.QueueUserWorkItem(_ => HandleRequest(ctx));
                 }
                 catch { }
@@ -259,6 +260,14 @@ namespace PDVPrinterWebView2
                 if (string.IsNullOrWhiteSpace(content))
                 {
                     Respond(ctx, 400, "{\"error\":\"Se requiere el campo 'url' o 'html'\"}");
+                    return;
+                }
+
+                Uri uri;
+                if (!isHtml && !(Uri.TryCreate(url, UriKind.Absolute, out uri)
+                    && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)))
+                {
+                    Respond(ctx, 400, "{\"error\":\"El campo 'url' debe ser http o https\"}");
                     return;
                 }
 
@@ -410,7 +419,7 @@ namespace PDVPrinterWebView2
 
         private void RestartHttpListener()
         {
-            try { if (httpListener != null) httpListener.Stop(); } catch { }
+            try { if (httpListener != null) { httpListener.Stop(); httpListener.Close(); } } catch { }
             StartHttpListener();
         }
 

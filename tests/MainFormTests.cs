@@ -61,17 +61,21 @@ namespace PDVPrinterWebView2.Tests
         }
 
         [Fact]
-        public void PrintUrl_SpoolsTheLoadedPage()
+        public void PrintUrl_SpoolsTheLoadedPage_AndRefusesALocalFile()
         {
             using (var app = new App())
             {
-                var page = Path.Combine(app.Dir, "ticket.html");
-                File.WriteAllText(page, "<h1>Ticket 42</h1>");
-                var res = app.Call("POST", "/print", new JavaScriptSerializer().Serialize(new { url = new Uri(page).AbsoluteUri }));
+                var res = app.Call("POST", "/print", "{\"url\":\"http://localhost:" + app.Port + "/status\"}");
                 Assert.Equal(200, res.Status);
                 var job = OnlyJob(app);
                 Assert.Contains("page: " + Inches(80) + " x 99 in", job);
-                Assert.EndsWith("<h1>Ticket 42</h1>", job);
+                Assert.EndsWith("{\"ready\":true,\"port\":" + app.Port + "}", job);
+
+                var page = Path.Combine(app.Dir, "ticket.html");
+                File.WriteAllText(page, "<h1>Ticket 42</h1>");
+                var file = app.Call("POST", "/print", new JavaScriptSerializer().Serialize(new { url = new Uri(page).AbsoluteUri }));
+                Assert.Equal(400, file.Status);
+                Assert.Single(Directory.GetFiles(app.Spool));
             }
         }
 
@@ -84,7 +88,7 @@ namespace PDVPrinterWebView2.Tests
                 Assert.Equal(400, empty.Status);
                 Assert.Contains("'url' o 'html'", empty.Body);
 
-                var missing = app.Call("POST", "/print", "{\"url\":\"file:///no/such/ticket.html\"}");
+                var missing = app.Call("POST", "/print", "{\"url\":\"http://localhost:" + app.Port + "/no/such/ticket.html\"}");
                 Assert.Equal(500, missing.Status);
                 Assert.Contains("Error al cargar la página", missing.Body);
 
